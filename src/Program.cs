@@ -129,12 +129,10 @@ namespace Minecraft_server_downloader
                                 if (version_true.version == args[2])
                                 {
                                     ERROR_NOT_FOUND = ("Version: " + version_true.version.ToString() + "\n"+"Release Date:" + version_true.relase_date.ToString() + "\n"+"Size: " + version_true.size.ToString() + "\n"+"Visit: " + version_true.page_url.ToString() + "\n"+"Download: " + version_true.download_url.ToString() + "\n");
-                                    Console.WriteLine(ERROR_NOT_FOUND);
-                                    // Process.Start with a URL hands it to the system's default
+                                    // Through the shell, a URL goes to the system's default
                                     // handler, normally the web browser.
-                                    Process.Start(version_true.page_url.ToString());
-                                    // The found details were already printed above, and the line
-                                    // after the loops prints the same text again.
+                                    Process.Start(new ProcessStartInfo(version_true.page_url.ToString()) { UseShellExecute = true });
+                                    // The line after the loops prints the found details.
                                     break;
                                 }
                             }
@@ -261,9 +259,9 @@ namespace Minecraft_server_downloader
 
         private static void OnDownloadComplete(object sender, AsyncCompletedEventArgs e)
         {
-            // Runs on completion, cancellation or failure alike; e.Error is not checked, so
-            // "Saved!" prints even when the transfer failed.
-            Console.WriteLine("Saved!");
+            // Runs on completion, cancellation or failure alike; a failed transfer prints its
+            // error instead of "Saved!".
+            Console.WriteLine(e.Error == null ? "Saved!" : "!!!ERROR " + e.Error.Message + "!!!!");
         }
 
        
@@ -287,7 +285,7 @@ namespace Minecraft_server_downloader
         private static void getHelp()
         {
             // Every line containing ${filename} has it swapped for the tool name before printing.
-            string[] helper = { "Usage:", "Help: ${filename} help or test ?", "Open Server Page: ${filename} open <type> <verion>", "List Supports: ${filename} list", "Download: ${filename} download <type> <version> <path>", "Info: ${filename} info <type> <verion>", "Example:", "${filename} info spigot 1.18","${filename} download spigort 1.18 C://","${filename} download spigot 1.18","${filename} open spigot 1.18"};
+            string[] helper = { "Usage:", "Help: ${filename} help or test ?", "Open Server Page: ${filename} open <type> <verion>", "List Supports: ${filename} list", "Download: ${filename} download <type> <version> <path>", "Info: ${filename} info <type> <verion>", "Example:", "${filename} info spigot 1.18","${filename} download spigot 1.18 C://","${filename} download spigot 1.18","${filename} open spigot 1.18"};
             foreach (string helpl in helper)
             {
                 if (helpl.Contains("${filename}"))
