@@ -111,6 +111,7 @@ public class ProgramTests
         finally
         {
             host.Kill();
+            Directory.Delete(folder, true);
         }
     }
 }
