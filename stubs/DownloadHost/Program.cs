@@ -38,8 +38,9 @@ async Task Serve(TcpClient client)
         await tls.AuthenticateAsServerAsync(HostCertificate(host));
         string path = Uri.UnescapeDataString((await ReadRequestLine(tls)).Split(' ')[1]);
         string file = Path.Combine(folder, path.TrimStart('/'));
-        byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : [];
-        string status = File.Exists(file) ? "200 OK" : "404 Not Found";
+        bool found = File.Exists(file);
+        byte[] body = found ? File.ReadAllBytes(file) : [];
+        string status = found ? "200 OK" : "404 Not Found";
         await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
         await tls.WriteAsync(body);
     }
