@@ -158,7 +158,7 @@ namespace Minecraft_server_downloader
         {
             // Stays true until a matching version is found, and only then is the "not found"
             // message skipped.
-            bool foundONVERSION = true;
+            bool versionNotFound = true;
             string ERROR_NOT_FOUND = "Not Found Or Missing Version or Type Use: ${filename} list!.".Replace("${filename}",filename);
             string directory = "";
             string json = getJson();
@@ -183,7 +183,7 @@ namespace Minecraft_server_downloader
                                     {
                                         directory = args[3];
                                     }
-                                    foundONVERSION = false;
+                                    versionNotFound = false;
                                     startDownload(version_true.download_url.ToString(), directory);
                                     break;
                                 }
@@ -192,7 +192,7 @@ namespace Minecraft_server_downloader
                     }
 
 
-                    if (foundONVERSION)
+                    if (versionNotFound)
                     {
                         Console.WriteLine(ERROR_NOT_FOUND);
                     }
