@@ -214,7 +214,7 @@ namespace Minecraft_server_downloader
             // named server.jar and overwrites any existing one.
             if (dir != "")
             {
-                Console.WriteLine("Saving on: " + Path.Combine(@Path.GetFullPath(dir), "server.jar"));
+                Console.WriteLine("Saving on: " + Path.Combine(Path.GetFullPath(dir), "server.jar"));
             }
             else
             {
@@ -232,7 +232,7 @@ namespace Minecraft_server_downloader
 
                 if (dir != "")
                 {
-                    client.DownloadFileAsync(uri, Path.Combine(@Path.GetFullPath(dir), "server.jar"));
+                    client.DownloadFileAsync(uri, Path.Combine(Path.GetFullPath(dir), "server.jar"));
                 }
                 else
                 {
